@@ -1,0 +1,231 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Runtime.InteropServices;
+
+
+namespace DotNetWebClient {
+    [Guid("0F3BA025-7509-4dd2-8B5F-CE6087876D80")] // IID_IDotNetWebClient 
+    public interface IDotNetWebClient {
+        [DispId(1)]
+            void SetRequestHeader(string name, string value);
+        [DispId(2)]
+            void Open(string method, string url);
+        [DispId(3)]
+            void SetClientCertificate(string info);
+        [DispId(4)]
+            void Send(string data);
+        [DispId(5)]
+            void SendNothing();
+        [DispId(6)]
+            string GetAllResponseHeaders();
+        [DispId(7)]
+            string GetResponseHeader(string name);
+        [DispId(8)]
+            void SetTimeOuts(int dns, int connect, int send, int recv);
+        [DispId(9)]
+            string ResponseText { get; }
+        [DispId(10)]
+            long Status { get; }
+        [DispId(11)]
+            string StatusText { get; }
+        [DispId(12)]
+            string Version { get; }
+    }
+
+    [ClassInterface(ClassInterfaceType.None)]
+    [Guid("40E1D009-55C9-4e42-A370-D959B1EF0786")] // CLSID_DotNetWebClient
+    [ComSourceInterfacesAttribute(typeof(IDotNetWebClientEvents))]
+    public class DotNetWebClientClass : IDotNetWebClient {
+
+        private string url = null;
+        private string verb = null;
+        private string reply = null;
+        private System.Net.HttpWebRequest http = null;
+        private System.Net.HttpWebResponse hresp = null;
+        private Exception statusexception = null;
+
+        public DotNetWebClientClass() {
+        }
+
+        public void Open(string method, string urli) {
+            verb = method;
+            url = urli;
+            // The cast gives null for non-HTTP schemes such as file:, and setting Method then
+            // throws.
+            http = System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest;
+            http.Method = verb;
+        }
+        
+        private void _Test() {
+            if (http == null)
+                throw new COMException("You must call Open first");
+        }
+        
+        private void _Test2() {
+            // HaveResponse is set only after GetResponse returns, so header reads fail after a
+            // failed Send.
+            if (http == null || !http.HaveResponse)
+                throw new COMException("You must call Send first");
+        }
+
+        public void SetRequestHeader(string name, string value) {
+            _Test();
+            if (name == "Content-Type")
+                http.ContentType = value;
+            else if (name == "Content-Length") {
+                long l;
+                // A missing or unparsable length becomes 0, so a later non-empty body would exceed
+                // the declared length.
+                if (value == null || !long.TryParse(value, out l))
+                    l = 0;
+                http.ContentLength = l;
+            }
+            else
+                http.Headers.Set(name, value); // this method may introduce a run-time exception for restricted headers
+        }
+
+        public void SetTimeOuts(int dns, int connect, int send, int recv) {
+            // dns, connect, and send are not implemented in tbe DotNetWebRequest object.
+            _Test();
+            // HttpWebRequest has one overall timeout in milliseconds, used here for the whole
+            // request; the other three values are ignored.
+            http.Timeout = recv;
+        }
+
+        private void EstablishProxy() {
+            if (http == null)
+                return;
+            http.Proxy = System.Net.WebRequest.GetSystemWebProxy();
+            // Uses the logged-on user's Windows credentials for an authenticating proxy.
+            http.Proxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+        }
+
+        public void Send(string data) {
+            // A null body goes out with no request stream at all, which is needed for verbs such
+            // as GET that reject a body.
+            if (data == null) {
+                SendNothing();
+                return;
+            }
+            _Test();
+            try {
+                EstablishProxy();
+                using(Stream writeStream = http.GetRequestStream()) {
+                    // Each char becomes one byte; Convert.ToByte throws OverflowException above
+                    // 255, which the WebException handler does not catch, so the body must be
+                    // Latin-1 text.
+                    foreach (char c in data)
+                        writeStream.WriteByte(Convert.ToByte(c));
+                }
+                hresp = http.GetResponse() as System.Net.HttpWebResponse;
+                StringBuilder reply = new StringBuilder();
+
+                using (Stream readStream = hresp.GetResponseStream()) {
+                    while (true) {
+                        int read1 = readStream.ReadByte();
+                        if (read1 >= 0) {
+                            // Each byte maps to the char of the same code, so multi-byte UTF-8
+                            // responses come back as separate Latin-1 characters, not decoded
+                            // text.
+                            reply.Append(Convert.ToChar(read1));
+                        } else {
+                            break;
+                        }
+                    }
+                }
+                this.reply = reply.ToString();
+                reply = null;
+            } catch (WebException wce) {
+                // Non-2xx replies, timeouts and DNS failures land here; hresp and reply keep
+                // whatever they held before, so ResponseText may show an older reply.
+                statusexception = wce;
+            }
+        }
+
+        public void SendNothing() {
+            _Test();
+            try {
+                EstablishProxy();
+                hresp = http.GetResponse() as System.Net.HttpWebResponse;
+                StringBuilder reply = new StringBuilder();
+
+                using (Stream readStream = hresp.GetResponseStream()) {
+                    while (true) {
+                        int read1 = readStream.ReadByte();
+                        if (read1 >= 0) {
+                            reply.Append(Convert.ToChar(read1));
+                        } else {
+                            break;
+                        }
+                    }
+                }
+                this.reply = reply.ToString();
+                reply = null;
+            }
+            catch (WebException wce) {
+                statusexception = wce;
+            }
+        }
+
+        public void SetClientCertificate(string data) {
+            // MUST attach the certificate BEFORE sending any data to the server
+            _Test();
+            var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+            try {
+                store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
+                // Takes the first unexpired CurrentUser certificate whose subject has a
+                // comma-separated part containing "CN=" plus the argument. A plain substring test,
+                // so "CN=Al" also matches "CN=Alice"; no match returns quietly and the request
+                // goes out without a client certificate.
+                var cert = store.Certificates.OfType<System.Security.Cryptography.X509Certificates.X509Certificate2>().FirstOrDefault(c => c.NotAfter > DateTime.Now && c.SubjectName.Name.Contains(data) && c.SubjectName.Name.Split(',').Any(s => s.Contains("CN=" + data)));
+                store.Close();
+                if (cert == null)
+                    return;
+                http.AuthenticationLevel = System.Net.Security.AuthenticationLevel.MutualAuthRequired;
+                http.ClientCertificates.Add(cert);
+            } catch (Exception e) {
+                // Any failure, including a closed or missing store, is kept here, and from then on
+                // Status reads -1 and StatusText gives this message, even after a successful Send.
+                statusexception = e;
+            }
+        }
+
+        public string GetAllResponseHeaders() {
+            StringBuilder result = new StringBuilder();
+             _Test2();
+            var resultHeaders = hresp.Headers;
+            foreach (var header in resultHeaders.Keys) {
+                string name = header.ToString();
+                string[] values = resultHeaders.GetValues(name);
+                foreach(string value in values) {
+                    result.Append(name);
+                    result.Append(": ");
+                    result.Append(value);
+                    // One "name: value" line per value, each ending in CRLF, so a repeated header
+                    // yields several lines.
+                    result.Append("\r\n");
+                }
+            }
+            return result.ToString();
+        }
+
+        public string GetResponseHeader(string s) {
+            _Test2();
+            return hresp.Headers[s];
+        }
+
+        public string ResponseText { get { return reply; } }
+        /// <summary>
+        /// -1 marks a failed send rather than an HTTP status code.
+        /// </summary>
+        public long Status { get { if (statusexception != null) return -1; _Test2(); return (int)hresp.StatusCode; } }
+        public string StatusText { get { if (statusexception != null) return statusexception.Message; _Test2(); return hresp.StatusDescription; } }
+        /// <summary>
+        /// A constant that callers can check to tell which build of the component they created.
+        /// </summary>
+        public string Version { get { return "3"; } }
+    }
+}
