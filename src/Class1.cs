@@ -35,6 +35,11 @@ namespace DotNetWebClient {
             string Version { get; }
     }
 
+    [Guid("AA0F85EC-365E-460E-88E9-3088A093EA8F")] // DIID_IDotNetWebClientEvents
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IDotNetWebClientEvents {
+    }
+
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("40E1D009-55C9-4e42-A370-D959B1EF0786")] // CLSID_DotNetWebClient
     [ComSourceInterfacesAttribute(typeof(IDotNetWebClientEvents))]
