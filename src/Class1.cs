@@ -58,6 +58,7 @@ namespace DotNetWebClient {
         public void Open(string method, string urli) {
             verb = method;
             url = urli;
+            statusexception = null;
             // The cast gives null for non-HTTP schemes such as file:, and setting Method then
             // throws.
             http = System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest;
@@ -70,17 +71,17 @@ namespace DotNetWebClient {
         }
         
         private void _Test2() {
-            // HaveResponse is set only after GetResponse returns, so header reads fail after a
-            // failed Send.
-            if (http == null || !http.HaveResponse)
+            // HaveResponse is also true after a non-2xx reply, but hresp is set only when
+            // GetResponse returns, so header reads fail after a failed Send.
+            if (http == null || !http.HaveResponse || hresp == null)
                 throw new COMException("You must call Send first");
         }
 
         public void SetRequestHeader(string name, string value) {
             _Test();
-            if (name == "Content-Type")
+            if (string.Equals(name, "Content-Type", StringComparison.OrdinalIgnoreCase))
                 http.ContentType = value;
-            else if (name == "Content-Length") {
+            else if (string.Equals(name, "Content-Length", StringComparison.OrdinalIgnoreCase)) {
                 long l;
                 // A missing or unparsable length becomes 0, so a later non-empty body would exceed
                 // the declared length.
@@ -88,6 +89,10 @@ namespace DotNetWebClient {
                     l = 0;
                 http.ContentLength = l;
             }
+            else if (string.Equals(name, "User-Agent", StringComparison.OrdinalIgnoreCase))
+                http.UserAgent = value;
+            else if (string.Equals(name, "Accept", StringComparison.OrdinalIgnoreCase))
+                http.Accept = value;
             else
                 http.Headers.Set(name, value); // this method may introduce a run-time exception for restricted headers
         }
@@ -119,34 +124,32 @@ namespace DotNetWebClient {
             try {
                 EstablishProxy();
                 using(Stream writeStream = http.GetRequestStream()) {
-                    // Each char becomes one byte; Convert.ToByte throws OverflowException above
-                    // 255, which the WebException handler does not catch, so the body must be
-                    // Latin-1 text.
-                    foreach (char c in data)
-                        writeStream.WriteByte(Convert.ToByte(c));
+                    // The body goes out as UTF-8.
+                    byte[] bytes = Encoding.UTF8.GetBytes(data);
+                    writeStream.Write(bytes, 0, bytes.Length);
                 }
                 hresp = http.GetResponse() as System.Net.HttpWebResponse;
-                StringBuilder reply = new StringBuilder();
+                MemoryStream reply = new MemoryStream();
 
                 using (Stream readStream = hresp.GetResponseStream()) {
                     while (true) {
                         int read1 = readStream.ReadByte();
                         if (read1 >= 0) {
-                            // Each byte maps to the char of the same code, so multi-byte UTF-8
-                            // responses come back as separate Latin-1 characters, not decoded
-                            // text.
-                            reply.Append(Convert.ToChar(read1));
+                            reply.WriteByte((byte)read1);
                         } else {
                             break;
                         }
                     }
                 }
-                this.reply = reply.ToString();
+                // The bytes are decoded as UTF-8 once the whole reply is in.
+                this.reply = Encoding.UTF8.GetString(reply.ToArray());
                 reply = null;
             } catch (WebException wce) {
                 // Non-2xx replies, timeouts and DNS failures land here; hresp and reply keep
                 // whatever they held before, so ResponseText may show an older reply.
                 statusexception = wce;
+                if (wce.Response != null)
+                    wce.Response.Close();
             }
         }
 
@@ -155,23 +158,25 @@ namespace DotNetWebClient {
             try {
                 EstablishProxy();
                 hresp = http.GetResponse() as System.Net.HttpWebResponse;
-                StringBuilder reply = new StringBuilder();
+                MemoryStream reply = new MemoryStream();
 
                 using (Stream readStream = hresp.GetResponseStream()) {
                     while (true) {
                         int read1 = readStream.ReadByte();
                         if (read1 >= 0) {
-                            reply.Append(Convert.ToChar(read1));
+                            reply.WriteByte((byte)read1);
                         } else {
                             break;
                         }
                     }
                 }
-                this.reply = reply.ToString();
+                this.reply = Encoding.UTF8.GetString(reply.ToArray());
                 reply = null;
             }
             catch (WebException wce) {
                 statusexception = wce;
+                if (wce.Response != null)
+                    wce.Response.Close();
             }
         }
 
@@ -192,8 +197,9 @@ namespace DotNetWebClient {
                 http.AuthenticationLevel = System.Net.Security.AuthenticationLevel.MutualAuthRequired;
                 http.ClientCertificates.Add(cert);
             } catch (Exception e) {
-                // Any failure, including a closed or missing store, is kept here, and from then on
-                // Status reads -1 and StatusText gives this message, even after a successful Send.
+                // Any failure, including a closed or missing store, is kept here, and until the next
+                // Open Status reads -1 and StatusText gives this message, even after a successful
+                // Send.
                 statusexception = e;
             }
         }

@@ -78,19 +78,23 @@ namespace DotNetWebClient.Tests {
         }
 
         [Fact]
-        public void PostSendsHeadersAndOneBytePerChar() {
+        public void PostSendsHeadersAndUtf8Text() {
             using (var server = new Server(Server.Echo)) {
                 var client = new DotNetWebClientClass();
                 client.Open("POST", server.Url + "post");
-                client.SetRequestHeader("Content-Type", "text/plain");
+                client.SetRequestHeader("content-type", "text/plain");
+                client.SetRequestHeader("User-Agent", "script");
+                client.SetRequestHeader("accept", "text/*");
                 client.SetRequestHeader("X-Custom", "yes");
-                client.Send("café");
+                client.Send("café €");
                 Assert.Equal(200, client.Status);
                 Assert.StartsWith("POST /post HTTP/1.1\n", client.ResponseText);
                 Assert.Contains("\nContent-Type: text/plain\n", client.ResponseText);
+                Assert.Contains("\nUser-Agent: script\n", client.ResponseText);
+                Assert.Contains("\nAccept: text/*\n", client.ResponseText);
                 Assert.Contains("\nX-Custom: yes\n", client.ResponseText);
-                Assert.Contains("\nContent-Length: 4\n", client.ResponseText);
-                Assert.EndsWith("\n\ncafé", client.ResponseText);
+                Assert.Contains("\nContent-Length: 9\n", client.ResponseText);
+                Assert.EndsWith("\n\ncafé €", client.ResponseText);
 
                 // An unparsable Content-Length is sent as 0.
                 client = new DotNetWebClientClass();
@@ -109,6 +113,10 @@ namespace DotNetWebClient.Tests {
                 client.Send("body");
                 Assert.Equal(-1, client.Status);
                 Assert.Contains("(404) Not Found", client.StatusText);
+                // The next request on the same object reports its own status.
+                client.Open("GET", server.Url);
+                client.SendNothing();
+                Assert.Equal(200, client.Status);
             }
             var closed = new TcpListener(IPAddress.Loopback, 0);
             closed.Start();
