@@ -65,12 +65,12 @@ namespace DotNetWebClient {
             http.Method = verb;
         }
         
-        private void _Test() {
+        private void RequireOpen() {
             if (http == null)
                 throw new COMException("You must call Open first");
         }
         
-        private void _Test2() {
+        private void RequireSend() {
             // HaveResponse is also true after a non-2xx reply, but hresp is set only when
             // GetResponse returns, so header reads fail after a failed Send.
             if (http == null || !http.HaveResponse || hresp == null)
@@ -78,7 +78,7 @@ namespace DotNetWebClient {
         }
 
         public void SetRequestHeader(string name, string value) {
-            _Test();
+            RequireOpen();
             if (string.Equals(name, "Content-Type", StringComparison.OrdinalIgnoreCase))
                 http.ContentType = value;
             else if (string.Equals(name, "Content-Length", StringComparison.OrdinalIgnoreCase)) {
@@ -99,7 +99,7 @@ namespace DotNetWebClient {
 
         public void SetTimeOuts(int dns, int connect, int send, int recv) {
             // dns, connect, and send are not implemented in tbe DotNetWebRequest object.
-            _Test();
+            RequireOpen();
             // HttpWebRequest has one overall timeout in milliseconds, used here for the whole
             // request; the other three values are ignored.
             http.Timeout = recv;
@@ -120,7 +120,7 @@ namespace DotNetWebClient {
                 SendNothing();
                 return;
             }
-            _Test();
+            RequireOpen();
             try {
                 EstablishProxy();
                 using(Stream writeStream = http.GetRequestStream()) {
@@ -154,7 +154,7 @@ namespace DotNetWebClient {
         }
 
         public void SendNothing() {
-            _Test();
+            RequireOpen();
             try {
                 EstablishProxy();
                 hresp = http.GetResponse() as System.Net.HttpWebResponse;
@@ -182,7 +182,7 @@ namespace DotNetWebClient {
 
         public void SetClientCertificate(string data) {
             // MUST attach the certificate BEFORE sending any data to the server
-            _Test();
+            RequireOpen();
             var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
             try {
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
@@ -206,7 +206,7 @@ namespace DotNetWebClient {
 
         public string GetAllResponseHeaders() {
             StringBuilder result = new StringBuilder();
-             _Test2();
+            RequireSend();
             var resultHeaders = hresp.Headers;
             foreach (var header in resultHeaders.Keys) {
                 string name = header.ToString();
@@ -224,7 +224,7 @@ namespace DotNetWebClient {
         }
 
         public string GetResponseHeader(string s) {
-            _Test2();
+            RequireSend();
             return hresp.Headers[s];
         }
 
@@ -232,8 +232,8 @@ namespace DotNetWebClient {
         /// <summary>
         /// -1 marks a failed send rather than an HTTP status code.
         /// </summary>
-        public long Status { get { if (statusexception != null) return -1; _Test2(); return (int)hresp.StatusCode; } }
-        public string StatusText { get { if (statusexception != null) return statusexception.Message; _Test2(); return hresp.StatusDescription; } }
+        public long Status { get { if (statusexception != null) return -1; RequireSend(); return (int)hresp.StatusCode; } }
+        public string StatusText { get { if (statusexception != null) return statusexception.Message; RequireSend(); return hresp.StatusDescription; } }
         /// <summary>
         /// A constant that callers can check to tell which build of the component they created.
         /// </summary>
