@@ -133,9 +133,9 @@ namespace DotNetWebClient {
 
                 using (Stream readStream = hresp.GetResponseStream()) {
                     while (true) {
-                        int read1 = readStream.ReadByte();
-                        if (read1 >= 0) {
-                            reply.WriteByte((byte)read1);
+                        int nextByte = readStream.ReadByte();
+                        if (nextByte >= 0) {
+                            reply.WriteByte((byte)nextByte);
                         } else {
                             break;
                         }
@@ -162,9 +162,9 @@ namespace DotNetWebClient {
 
                 using (Stream readStream = hresp.GetResponseStream()) {
                     while (true) {
-                        int read1 = readStream.ReadByte();
-                        if (read1 >= 0) {
-                            reply.WriteByte((byte)read1);
+                        int nextByte = readStream.ReadByte();
+                        if (nextByte >= 0) {
+                            reply.WriteByte((byte)nextByte);
                         } else {
                             break;
                         }
