@@ -180,7 +180,7 @@ namespace DotNetWebClient {
             }
         }
 
-        public void SetClientCertificate(string data) {
+        public void SetClientCertificate(string commonName) {
             // MUST attach the certificate BEFORE sending any data to the server
             RequireOpen();
             var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
@@ -190,7 +190,7 @@ namespace DotNetWebClient {
                 // comma-separated part containing "CN=" plus the argument. A plain substring test,
                 // so "CN=Al" also matches "CN=Alice"; no match returns quietly and the request
                 // goes out without a client certificate.
-                var cert = store.Certificates.OfType<System.Security.Cryptography.X509Certificates.X509Certificate2>().FirstOrDefault(c => c.NotAfter > DateTime.Now && c.SubjectName.Name.Contains(data) && c.SubjectName.Name.Split(',').Any(s => s.Contains("CN=" + data)));
+                var cert = store.Certificates.OfType<System.Security.Cryptography.X509Certificates.X509Certificate2>().FirstOrDefault(c => c.NotAfter > DateTime.Now && c.SubjectName.Name.Contains(commonName) && c.SubjectName.Name.Split(',').Any(s => s.Contains("CN=" + commonName)));
                 store.Close();
                 if (cert == null)
                     return;
@@ -223,9 +223,9 @@ namespace DotNetWebClient {
             return result.ToString();
         }
 
-        public string GetResponseHeader(string s) {
+        public string GetResponseHeader(string name) {
             RequireSend();
-            return hresp.Headers[s];
+            return hresp.Headers[name];
         }
 
         public string ResponseText { get { return reply; } }
