@@ -98,7 +98,7 @@ namespace DotNetWebClient {
         }
 
         public void SetTimeOuts(int dns, int connect, int send, int recv) {
-            // dns, connect, and send are not implemented in tbe DotNetWebRequest object.
+            // dns, connect, and send are not implemented in the HttpWebRequest object.
             RequireOpen();
             // HttpWebRequest has one overall timeout in milliseconds, used here for the whole
             // request; the other three values are ignored.
